@@ -1,0 +1,206 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Xml.Linq;
+using System.Linq;
+using System.Threading;
+using System.Security.Permissions;
+using System.Security.Principal;
+using System.Net.Sockets;
+using System.ServiceProcess;
+using System.ServiceModel;
+using System.ServiceModel.Description;
+using System.Configuration.Install;
+using System.Management;
+
+using YouSendIt;
+
+namespace Rensavel.Services
+{
+    class YouSendIt
+    {
+        protected YouSendItAPI YSI;
+        protected XDocument YSIJobs;
+        public static readonly object _locker = new object();
+        protected Thread Mainthread;
+        protected string ysiToken;
+        protected string ysiError;
+        protected string ysiServer;
+
+        protected string AccessKey = "YOUR_ACCESS_KEY";
+        protected string SecretKey = "YOUR_SECRET_KEY";
+
+        public YouSendIt(bool UserTestServer = true)
+        {
+            if (UserTestServer)
+                ysiServer = "https://test-api.yousendit.com";
+            else
+                ysiServer = "https://developer-api.yousendit.com";
+        }
+        public string Login(string user, string pw)
+        {
+            if (YSI == null)
+                YSI = new YouSendItAPI(ysiServer, AccessKey, SecretKey);
+
+            try
+            {
+                ysiToken = YSI.login(user, pw);
+                ysiError = "OK";
+            }
+            catch (APIException e)
+            {
+                ysiError = e.Message;
+            }
+
+            return ysiError;
+        }
+
+        public string Start(XDocument cmd)
+        {
+            try
+            {
+                // first get the file element
+                var file = cmd.Element("cmd").Elements("file");
+                // prepare this send
+                var send = YSI.prepareSend(cmd.Element("cmd").Element("rcpt").Value, file.Count(),
+                    cmd.Element("cmd").Element("tt").Value, cmd.Element("cmd").Element("msg").Value,
+                    cmd.Element("cmd").Element("verify").Value.Equals("TRUE"),
+                    cmd.Element("cmd").Element("receipt").Value.Equals("TRUE"),
+                    cmd.Element("cmd").Element("usepw").Value.Equals("TRUE") ? cmd.Element("cmd").Element("pw").Value : null);
+
+                if (send.uploadURL.Count() != file.Count())
+                    throw new Exception("File counts don't match");
+
+                // work on the YSI doc, add new job
+                if (YSIJobs == null)
+                {
+                    YSIJobs = new XDocument();
+                    YSIJobs.Add(new XElement("YSI"));
+                }
+                // create a new job element                
+                XDocument JBS = new XDocument();
+                JBS.Add(new XElement("job", new XAttribute("itemID", send.itemID),
+                    new XAttribute("Notify", cmd.Element("cmd").Element("notify").Value)));
+
+                string pf = Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles);
+                pf = System.IO.Path.Combine(pf, "SxCapture");
+                if (!Directory.Exists(pf))
+                    Directory.CreateDirectory(pf);
+                string pf2 = System.IO.Path.Combine(pf, "UpLoads");
+                if (!Directory.Exists(pf2))
+                    Directory.CreateDirectory(pf2);
+
+                // add all files
+                int iu = 0;
+                foreach (var fu in file)
+                {
+                    string fname = System.IO.Path.GetFileName(fu.Value);
+                    string path2use = Path.Combine(pf2, fname);
+                    File.Copy(fu.Value, path2use);
+                    JBS.Element("job").Add(new XElement("file", new XAttribute("url", send.uploadURL[iu++]),
+                        new XAttribute("local", path2use)));
+                }
+
+                lock (_locker)
+                {
+                    YSIJobs.Element("YSI").Add(JBS.Element("job"));
+                }
+
+                ThreadStart updload = new ThreadStart(Uploader);
+                Mainthread = new Thread(updload);
+                Mainthread.Start();
+                Mainthread.IsBackground = true;
+
+                ysiError = "OK";
+            }
+            catch (APIException e)
+            {
+                ysiError = e.Message;
+            }
+            return ysiError;
+        }
+
+        protected void Uploader()
+        {
+            try
+            {
+                string NotifyURL = String.Empty;
+                bool doNotify = false;
+                IEnumerable<XElement> jobs;
+                lock (_locker)
+                {
+                    jobs = YSIJobs.Element("YSI").Elements("job");
+                }
+                // check and upload
+                foreach (var job in jobs)
+                {
+                    if (job.Attribute("status") == null)
+                        job.Add(new XAttribute("status", "START"));
+
+                    if (job.Attribute("status").Value.Equals("UPLOADED"))
+                        continue;
+
+                    var itemid = job.Attribute("itemID").Value;
+                    var files = job.Elements("file");
+                    foreach (var file in files)
+                    {
+                        var localfile = file.Attribute("local").Value;
+                        var urlfile = file.Attribute("url").Value;
+                        file.Add(new XAttribute("status", "START"));
+                        YSI.uploadFile(itemid, urlfile, localfile);
+                        file.Attribute("status").Value = "UPLOADED";
+
+                        var ysistatus = YSI.getUploadStatus(urlfile);
+                        file.Add(new XAttribute("ysistatus", ysistatus.status.ToString()));
+                        if (ysistatus.bytesReceivedSpecified)
+                            file.Add(new XAttribute("recieved", ysistatus.bytesReceived.ToString()));
+
+                        try
+                        {
+                            File.Delete(localfile);
+                        }
+                        catch (System.Exception u)
+                        {
+                            System.Diagnostics.EventLog.WriteEntry("RensavelLicMngr", "System.IO.File.Delete('" + localfile + "')::Exception() = " + u.Message);
+                        }
+                    }
+                    NotifyURL = YSI.commitSend(itemid);
+                    job.Attribute("status").Value = "UPLOADED";
+                    job.Add(new XAttribute("pageurl", NotifyURL));
+                    doNotify = job.Attribute("Notify").Value.Equals("TRUE");
+                }
+                // notify if required
+                if (doNotify)
+                {
+                    try
+                    {
+                        string pf = Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles);
+                        pf = System.IO.Path.Combine(pf, "SxCapture");
+                        if (!Directory.Exists(pf))
+                            Directory.CreateDirectory(pf);
+                        string sxNotify = System.IO.Path.Combine(pf, "SxNotify.exe");
+                        string prms = "\"" + sxNotify + "\" /f:\"yousendit\" /t:\"YouSendIt Notification\" /m:\"Upload completed.\"";
+
+                        if (!Helpers.LaunchAppIntoDifferentSession(prms))
+                        {
+                            System.Diagnostics.EventLog.WriteEntry("RensavelLicMngr", "LaunchAppIntoDifferentSession()::Exception() = " + Helpers.LastException);
+                        }
+                    }
+                    catch (System.Exception u)
+                    {
+                        System.Diagnostics.EventLog.WriteEntry("RensavelLicMngr", "SxLicense::LaunchAppIntoDifferentSession()::Exception() = " + u.Message);
+                    }
+                }
+
+                ysiError = "OK";
+            }
+            catch (APIException e)
+            {
+                ysiError = e.Message;
+            }
+        }
+
+    }
+}
