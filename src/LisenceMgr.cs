@@ -343,7 +343,7 @@ namespace Rensavel.Services
 
         protected void RetrieveLicense()
         {
-            EndpointAddress epAddr = new EndpointAddress("https://cloud.example/secureservices/CloudService.svc/Msg");
+            EndpointAddress epAddr = new EndpointAddress(System.Configuration.ConfigurationManager.AppSettings["CloudService"]);
             BasicHttpBinding basicBinding = new BasicHttpBinding(BasicHttpSecurityMode.Transport);
             RensavelCloudServicesClient hSoap = new RensavelCloudServicesClient(basicBinding, epAddr);
             

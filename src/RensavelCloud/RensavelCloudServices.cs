@@ -35,3 +35,30 @@ namespace Rensavel.Services.RensavelCloud {
         string GetUpdates(string token);
     }
 }
+
+namespace Rensavel.Services.RensavelCloud {
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
+    public partial class RensavelCloudServicesClient : System.ServiceModel.ClientBase<RensavelCloudServices> {
+        
+        public RensavelCloudServicesClient(System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress) : 
+                base(binding, remoteAddress) {
+        }
+        
+        public string AuthenticateUser(string xml) {
+            return base.Channel.AuthenticateUser(xml);
+        }
+        
+        public string UpdateHardware(string token, string xml) {
+            return base.Channel.UpdateHardware(token, xml);
+        }
+        
+        public string GetLicenseFile(string token, string xml) {
+            return base.Channel.GetLicenseFile(token, xml);
+        }
+        
+        public string GetUpdates(string token) {
+            return base.Channel.GetUpdates(token);
+        }
+    }
+}

@@ -1,0 +1,65 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using Xunit;
+
+namespace Rensavel.Services.Tests
+{
+    public class ServiceTests : WorkDirectory
+    {
+        [Fact]
+        public void RegisteredComponentIsSavedAtStopAndReloaded()
+        {
+            SxService service = new SxService();
+            Call(service, "OnStart", new object[] { new string[0] });
+            try
+            {
+                Assert.Equal("<Success>NOLICENSE</Success>",
+                    Request(Cmd("IsAuthorized", new XElement("app", "RensavelStudio"), new XElement("feature", "Rensavel"))));
+                Assert.Equal("<Success>OK</Success>",
+                    Request(Cmd("RegisterComponent", new XElement("app", "SxScan"), new XElement("ver", "2.1.0.0"), new XElement("type", "Manual"))));
+            }
+            finally
+            {
+                Call(service, "OnStop");
+            }
+
+            LisenceMgr reloaded = new LisenceMgr();
+            reloaded.LoadLicense();
+            Assert.Contains(reloaded.InstalledComponenents().Descendants("Component"),
+                c => (string)c.Attribute("lcname") == "sxscan" && (string)c.Attribute("version") == "2.1.0.0");
+        }
+
+        [Fact]
+        public void HostPartsMissingUnderMonoAreLoggedNotThrown()
+        {
+            string logDir = Path.Combine(Dir, "log");
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + logDir);
+            try
+            {
+                Assert.False(new TestService().FingerPrintHardware());
+                new WMIDevices(new LisenceMgr()).UpdatedHardwareUsage(TimeSpan.FromHours(1));
+                new SxServiceInstaller().Install(new Hashtable());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", null);
+            }
+            string log = string.Concat(Directory.GetFiles(logDir, "*", SearchOption.AllDirectories).Select(File.ReadAllText));
+            Assert.Contains("RensavelLicMngr::FingerPrintHardware()::Exception()", log);
+            Assert.Contains("WMIDevices::UpdatedHardwareUsage()::Exception()", log);
+            Assert.Contains("SxServiceInstaller::Install()::Exception()", log);
+        }
+
+        /// <summary>The service with its licence manager made, as OnStart makes it.</summary>
+        internal class TestService : SxService
+        {
+            public TestService()
+            {
+                this.MngLicense = new LisenceMgr();
+            }
+        }
+    }
+}
