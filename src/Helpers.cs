@@ -27,7 +27,8 @@ namespace Rensavel.Services
             }
             try
             {
-                ProcessStartInfo info = new ProcessStartInfo(program, arguments);
+                // Mono does not find a program by a relative path (CommonProgramFiles is empty there).
+                ProcessStartInfo info = new ProcessStartInfo(Path.GetFullPath(program), arguments);
                 info.UseShellExecute = false;
                 Process.Start(info);
                 return true;

@@ -2,7 +2,9 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Xml.Linq;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Rensavel.Services.Tests
@@ -33,9 +35,33 @@ namespace Rensavel.Services.Tests
         }
 
         [Fact]
+        public void ControlCodesLaunchTheNotifierAndCountTheScanner()
+        {
+            Directory.CreateDirectory("SxCapture");
+            File.Copy(Path.Combine(Path.GetDirectoryName(typeof(ServiceTests).Assembly.Location), "SxNotify.exe"),
+                      Path.Combine("SxCapture", "SxNotify.exe"));
+            string key = @"HKEY_LOCAL_MACHINE\SOFTWARE\Rensavel\Hardware\BulletScan";
+            int before = Convert.ToInt32(Registry.GetValue(key, "F600", 0) ?? 0);
+
+            SxService service = new SxService();
+            Call(service, "OnCustomCommand", 130);
+            Call(service, "OnCustomCommand", 132);
+
+            Assert.Equal(before + 1, Convert.ToInt32(Registry.GetValue(key, "F600", 0)));
+            string log = Path.Combine("SxCapture", "SxNotify.log");
+            for (int i = 0; i < 100 && !File.Exists(log); i++) Thread.Sleep(100);
+            Assert.Contains("/f:\"Updates\"", File.ReadAllText(log));
+
+            Helpers.LastException = String.Empty;
+            Assert.False(Helpers.LaunchAppIntoDifferentSession("\"" + Path.Combine(Dir, "Missing.exe") + "\" /f:\"Updates\""));
+            Assert.NotEmpty(Helpers.LastException);
+        }
+
+        [Fact]
         public void HostPartsMissingUnderMonoAreLoggedNotThrown()
         {
             string logDir = Path.Combine(Dir, "log");
+            string previousLog = Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE");
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + logDir);
             try
             {
@@ -45,7 +71,7 @@ namespace Rensavel.Services.Tests
             }
             finally
             {
-                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", null);
+                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", previousLog);
             }
             string log = string.Concat(Directory.GetFiles(logDir, "*", SearchOption.AllDirectories).Select(File.ReadAllText));
             Assert.Contains("RensavelLicMngr::FingerPrintHardware()::Exception()", log);
