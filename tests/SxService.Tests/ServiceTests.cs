@@ -16,6 +16,8 @@ namespace Rensavel.Services.Tests
         {
             SxService service = new SxService();
             Call(service, "OnStart", new object[] { new string[0] });
+            // Lets the main thread finish its start-up, which loads the licence file once more.
+            Thread.Sleep(500);
             try
             {
                 Assert.Equal("<Success>NOLICENSE</Success>",
