@@ -16,8 +16,10 @@ namespace Rensavel.Services.Tests
         {
             SxService service = new SxService();
             Call(service, "OnStart", new object[] { new string[0] });
-            // Lets the main thread finish its start-up, which loads the licence file once more.
-            Thread.Sleep(500);
+            // Lets the main thread finish its start-up, which loads the licence file once more,
+            // and wait in its loop.
+            Thread main = (Thread)Field(service, typeof(SxService), "Mainthread");
+            for (int i = 0; i < 100 && (main.ThreadState & ThreadState.WaitSleepJoin) == 0; i++) Thread.Sleep(100);
             try
             {
                 Assert.Equal("<Success>NOLICENSE</Success>",
@@ -51,8 +53,13 @@ namespace Rensavel.Services.Tests
 
             Assert.Equal(before + 1, Convert.ToInt32(Registry.GetValue(key, "F600", 0)));
             string log = Path.Combine("SxCapture", "SxNotify.log");
-            for (int i = 0; i < 100 && !File.Exists(log); i++) Thread.Sleep(100);
-            Assert.Contains("/f:\"Updates\"", File.ReadAllText(log));
+            string text = String.Empty;
+            for (int i = 0; i < 100 && !text.Contains("/f:\"Updates\""); i++)
+            {
+                Thread.Sleep(100);
+                try { text = File.ReadAllText(log); } catch (IOException) { }
+            }
+            Assert.Contains("/f:\"Updates\"", text);
 
             Helpers.LastException = String.Empty;
             Assert.False(Helpers.LaunchAppIntoDifferentSession("\"" + Path.Combine(Dir, "Missing.exe") + "\" /f:\"Updates\""));
