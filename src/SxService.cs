@@ -161,16 +161,27 @@ namespace Rensavel.Services
                 // clients.
                 while (!ShutdownEvent.WaitOne(0, true))
                 {
-                    string szQuery = this.PipeLine.ConnectPipeServerEx(this.ShutdownEvent, 
-                                                                       2000);
-                    // Re-checked after the connect returns, so a query that arrives during
-                    // shutdown is dropped rather than answered against a licence that OnStop is
-                    // about to save.
-                    if (ShutdownEvent.WaitOne(0, true)) 
-                        break;
+                    // A failed exchange with one client is logged, and after one wait of 2000 the
+                    // next client is served.
+                    try
+                    {
+                        string szQuery = this.PipeLine.ConnectPipeServerEx(this.ShutdownEvent, 
+                                                                           2000);
+                        // Re-checked after the connect returns, so a query that arrives during
+                        // shutdown is dropped rather than answered against a licence that OnStop is
+                        // about to save.
+                        if (ShutdownEvent.WaitOne(0, true)) 
+                            break;
 
-                    string szReply = this.MngLicense.ProcessLicenseReq(szQuery);
-                    this.PipeLine.SendReplyEx(szReply);
+                        string szReply = this.MngLicense.ProcessLicenseReq(szQuery);
+                        this.PipeLine.SendReplyEx(szReply);
+                    }
+                    catch (Exception e)
+                    {
+                        EventLog.WriteEntry("RensavelLicMngr",
+                            this.ServiceName + "::PipeServerMain()::Exception() = " + e.Message);
+                        ShutdownEvent.WaitOne(2000, true);
+                    }
                 }
                 this.PipeLine.CleanupPipeServerEx();
             }

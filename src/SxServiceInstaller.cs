@@ -73,6 +73,7 @@ namespace Rensavel.Services
                  && !sc.Status.Equals(ServiceControllerStatus.StartPending))
                 {
                     sc.Start();
+                    sc.Refresh();
                 }
 
                 if (sc.Status.Equals(ServiceControllerStatus.StartPending))
@@ -104,6 +105,7 @@ namespace Rensavel.Services
                   && !sc.Status.Equals(ServiceControllerStatus.StopPending))
                 {
                     sc.Stop();
+                    sc.Refresh();
                 }
 
                 if (sc.Status.Equals(ServiceControllerStatus.StopPending))
@@ -144,6 +146,7 @@ namespace Rensavel.Services
                   && !sc.Status.Equals(ServiceControllerStatus.StopPending))
                 {
                     sc.Stop();
+                    sc.Refresh();
                 }
 
                 if (sc.Status.Equals(ServiceControllerStatus.StopPending))
@@ -167,6 +170,8 @@ namespace Rensavel.Services
             catch (System.Exception oEx)
             {
                 System.Diagnostics.EventLog.WriteEntry("RensavelLicMngr", "SxServiceInstaller::Install()::base.Exception() = " + oEx.Message);
+                // the installer rolls back what was done
+                throw;
             }
         }
     }

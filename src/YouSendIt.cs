@@ -24,6 +24,7 @@ namespace Rensavel.Services
         protected YouSendItAPI YSI;
         protected XDocument YSIJobs;
         public static readonly object _locker = new object();
+        protected readonly object _uploading = new object();
         protected Thread Mainthread;
         protected string ysiToken;
         protected string ysiError;
@@ -97,7 +98,9 @@ namespace Rensavel.Services
                 foreach (var fu in file)
                 {
                     string fname = System.IO.Path.GetFileName(fu.Value);
-                    string path2use = Path.Combine(pf2, fname);
+                    // each file has a folder of its own, so that equal names never meet
+                    string path2use = Path.Combine(pf2, send.itemID + "-" + iu, fname);
+                    Directory.CreateDirectory(Path.GetDirectoryName(path2use));
                     File.Copy(fu.Value, path2use);
                     JBS.Element("job").Add(new XElement("file", new XAttribute("url", send.uploadURL[iu++]),
                         new XAttribute("local", path2use)));
@@ -124,81 +127,90 @@ namespace Rensavel.Services
 
         protected void Uploader()
         {
-            try
+            // one upload run at a time, so that a job is never sent twice
+            lock (_uploading)
             {
-                string NotifyURL = String.Empty;
-                bool doNotify = false;
-                IEnumerable<XElement> jobs;
-                lock (_locker)
+                try
                 {
-                    jobs = YSIJobs.Element("YSI").Elements("job");
-                }
-                // check and upload
-                foreach (var job in jobs)
-                {
-                    if (job.Attribute("status") == null)
-                        job.Add(new XAttribute("status", "START"));
-
-                    if (job.Attribute("status").Value.Equals("UPLOADED"))
-                        continue;
-
-                    var itemid = job.Attribute("itemID").Value;
-                    var files = job.Elements("file");
-                    foreach (var file in files)
+                    string NotifyURL = String.Empty;
+                    bool doNotify = false;
+                    IEnumerable<XElement> jobs;
+                    lock (_locker)
                     {
-                        var localfile = file.Attribute("local").Value;
-                        var urlfile = file.Attribute("url").Value;
-                        file.Add(new XAttribute("status", "START"));
-                        YSI.uploadFile(itemid, urlfile, localfile);
-                        file.Attribute("status").Value = "UPLOADED";
+                        jobs = YSIJobs.Element("YSI").Elements("job").ToList();
+                    }
+                    // check and upload
+                    foreach (var job in jobs)
+                    {
+                        if (job.Attribute("status") == null)
+                            job.Add(new XAttribute("status", "START"));
 
-                        var ysistatus = YSI.getUploadStatus(urlfile);
-                        file.Add(new XAttribute("ysistatus", ysistatus.status.ToString()));
-                        if (ysistatus.bytesReceivedSpecified)
-                            file.Add(new XAttribute("recieved", ysistatus.bytesReceived.ToString()));
+                        if (job.Attribute("status").Value.Equals("UPLOADED"))
+                            continue;
 
+                        var itemid = job.Attribute("itemID").Value;
+                        var files = job.Elements("file");
+                        foreach (var file in files)
+                        {
+                            var localfile = file.Attribute("local").Value;
+                            var urlfile = file.Attribute("url").Value;
+                            // a file sent by an earlier run that failed later is not sent again
+                            if (file.Attribute("status") != null && file.Attribute("status").Value.Equals("UPLOADED"))
+                                continue;
+                            file.SetAttributeValue("status", "START");
+                            YSI.uploadFile(itemid, urlfile, localfile);
+                            file.Attribute("status").Value = "UPLOADED";
+
+                            var ysistatus = YSI.getUploadStatus(urlfile);
+                            file.SetAttributeValue("ysistatus", ysistatus.status.ToString());
+                            if (ysistatus.bytesReceivedSpecified)
+                                file.SetAttributeValue("recieved", ysistatus.bytesReceived.ToString());
+
+                            try
+                            {
+                                File.Delete(localfile);
+                                Directory.Delete(Path.GetDirectoryName(localfile));
+                            }
+                            catch (System.Exception u)
+                            {
+                                System.Diagnostics.EventLog.WriteEntry("RensavelLicMngr", "System.IO.File.Delete('" + localfile + "')::Exception() = " + u.Message);
+                            }
+                        }
+                        NotifyURL = YSI.commitSend(itemid);
+                        job.Attribute("status").Value = "UPLOADED";
+                        job.Add(new XAttribute("pageurl", NotifyURL));
+                        doNotify |= job.Attribute("Notify").Value.Equals("TRUE");
+                    }
+                    // notify if required
+                    if (doNotify)
+                    {
                         try
                         {
-                            File.Delete(localfile);
+                            string pf = Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles);
+                            pf = System.IO.Path.Combine(pf, "SxCapture");
+                            if (!Directory.Exists(pf))
+                                Directory.CreateDirectory(pf);
+                            string sxNotify = System.IO.Path.Combine(pf, "SxNotify.exe");
+                            string prms = "\"" + sxNotify + "\" /f:\"yousendit\" /t:\"YouSendIt Notification\" /m:\"Upload completed.\"";
+
+                            if (!Helpers.LaunchAppIntoDifferentSession(prms))
+                            {
+                                System.Diagnostics.EventLog.WriteEntry("RensavelLicMngr", "LaunchAppIntoDifferentSession()::Exception() = " + Helpers.LastException);
+                            }
                         }
                         catch (System.Exception u)
                         {
-                            System.Diagnostics.EventLog.WriteEntry("RensavelLicMngr", "System.IO.File.Delete('" + localfile + "')::Exception() = " + u.Message);
+                            System.Diagnostics.EventLog.WriteEntry("RensavelLicMngr", "SxLicense::LaunchAppIntoDifferentSession()::Exception() = " + u.Message);
                         }
                     }
-                    NotifyURL = YSI.commitSend(itemid);
-                    job.Attribute("status").Value = "UPLOADED";
-                    job.Add(new XAttribute("pageurl", NotifyURL));
-                    doNotify = job.Attribute("Notify").Value.Equals("TRUE");
+
+                    ysiError = "OK";
                 }
-                // notify if required
-                if (doNotify)
+                catch (APIException e)
                 {
-                    try
-                    {
-                        string pf = Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles);
-                        pf = System.IO.Path.Combine(pf, "SxCapture");
-                        if (!Directory.Exists(pf))
-                            Directory.CreateDirectory(pf);
-                        string sxNotify = System.IO.Path.Combine(pf, "SxNotify.exe");
-                        string prms = "\"" + sxNotify + "\" /f:\"yousendit\" /t:\"YouSendIt Notification\" /m:\"Upload completed.\"";
-
-                        if (!Helpers.LaunchAppIntoDifferentSession(prms))
-                        {
-                            System.Diagnostics.EventLog.WriteEntry("RensavelLicMngr", "LaunchAppIntoDifferentSession()::Exception() = " + Helpers.LastException);
-                        }
-                    }
-                    catch (System.Exception u)
-                    {
-                        System.Diagnostics.EventLog.WriteEntry("RensavelLicMngr", "SxLicense::LaunchAppIntoDifferentSession()::Exception() = " + u.Message);
-                    }
+                    ysiError = e.Message;
+                    System.Diagnostics.EventLog.WriteEntry("RensavelLicMngr", "YouSendIt::Uploader()::Exception() = " + e.Message);
                 }
-
-                ysiError = "OK";
-            }
-            catch (APIException e)
-            {
-                ysiError = e.Message;
             }
         }
 
