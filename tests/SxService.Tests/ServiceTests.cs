@@ -69,20 +69,12 @@ namespace Rensavel.Services.Tests
         [Fact]
         public void HostPartsMissingUnderMonoAreLoggedNotThrown()
         {
-            string logDir = Path.Combine(Dir, "log");
-            string previousLog = Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE");
-            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + logDir);
-            try
+            string log = Logged(() =>
             {
                 Assert.False(new TestService().FingerPrintHardware());
                 new WMIDevices(new LisenceMgr()).UpdatedHardwareUsage(TimeSpan.FromHours(1));
                 new SxServiceInstaller().Install(new Hashtable());
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", previousLog);
-            }
-            string log = string.Concat(Directory.GetFiles(logDir, "*", SearchOption.AllDirectories).Select(File.ReadAllText));
+            });
             Assert.Contains("RensavelLicMngr::FingerPrintHardware()::Exception()", log);
             Assert.Contains("WMIDevices::UpdatedHardwareUsage()::Exception()", log);
             Assert.Contains("SxServiceInstaller::Install()::Exception()", log);

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Pipes;
+using System.Linq;
 using System.Reflection;
 using System.Xml.Linq;
 
@@ -32,6 +33,23 @@ namespace Rensavel.Services.Tests
         {
             return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
                 .Invoke(target, args);
+        }
+
+        /// <summary>Runs an action with the event log kept as files under this directory, and gives their text.</summary>
+        internal string Logged(Action action)
+        {
+            string logDir = Path.Combine(Dir, "log");
+            string previousLog = Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE");
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + logDir);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", previousLog);
+            }
+            return string.Concat(Directory.GetFiles(logDir, "*", SearchOption.AllDirectories).Select(File.ReadAllText));
         }
 
         internal static object Field(object target, Type type, string field)

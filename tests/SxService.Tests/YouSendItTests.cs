@@ -52,20 +52,9 @@ namespace Rensavel.Services.Tests
                 new XElement("file", new XAttribute("url", send.uploadURL[1]), new XAttribute("local", Path.GetFullPath("b.pdf"))));
             typeof(YouSendIt).GetField("YSIJobs", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(sender, new XDocument(new XElement("YSI", job)));
 
-            string logDir = Path.Combine(Dir, "log");
-            string previousLog = Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE");
-            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + logDir);
-            try
-            {
-                Call(sender, "Uploader");
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", previousLog);
-            }
+            string log = Logged(() => Call(sender, "Uploader"));
             Assert.Equal("START", (string)job.Attribute("status"));
-            Assert.Contains("YouSendIt::Uploader()::Exception()",
-                string.Concat(Directory.GetFiles(logDir, "*", SearchOption.AllDirectories).Select(File.ReadAllText)));
+            Assert.Contains("YouSendIt::Uploader()::Exception()", log);
 
             File.WriteAllText("b.pdf", "page b");
             Call(sender, "Uploader");
