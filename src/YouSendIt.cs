@@ -25,7 +25,7 @@ namespace Rensavel.Services
         protected XDocument YSIJobs;
         public static readonly object _locker = new object();
         protected readonly object _uploading = new object();
-        protected Thread Mainthread;
+        protected Thread UploadThread;
         protected string ysiToken;
         protected string ysiError;
         protected string ysiServer;
@@ -33,9 +33,9 @@ namespace Rensavel.Services
         protected string AccessKey = "YOUR_ACCESS_KEY";
         protected string SecretKey = "YOUR_SECRET_KEY";
 
-        public YouSendIt(bool UserTestServer = true)
+        public YouSendIt(bool UseTestServer = true)
         {
-            if (UserTestServer)
+            if (UseTestServer)
                 ysiServer = "https://test-api.yousendit.com";
             else
                 ysiServer = "https://developer-api.yousendit.com";
@@ -63,15 +63,15 @@ namespace Rensavel.Services
             try
             {
                 // first get the file element
-                var file = cmd.Element("cmd").Elements("file");
+                var files = cmd.Element("cmd").Elements("file");
                 // prepare this send
-                var send = YSI.prepareSend(cmd.Element("cmd").Element("rcpt").Value, file.Count(),
+                var send = YSI.prepareSend(cmd.Element("cmd").Element("rcpt").Value, files.Count(),
                     cmd.Element("cmd").Element("tt").Value, cmd.Element("cmd").Element("msg").Value,
                     cmd.Element("cmd").Element("verify").Value.Equals("TRUE"),
                     cmd.Element("cmd").Element("receipt").Value.Equals("TRUE"),
                     cmd.Element("cmd").Element("usepw").Value.Equals("TRUE") ? cmd.Element("cmd").Element("pw").Value : null);
 
-                if (send.uploadURL.Count() != file.Count())
+                if (send.uploadURL.Count() != files.Count())
                     throw new Exception("File counts don't match");
 
                 // work on the YSI doc, add new job
@@ -81,40 +81,39 @@ namespace Rensavel.Services
                     YSIJobs.Add(new XElement("YSI"));
                 }
                 // create a new job element                
-                XDocument JBS = new XDocument();
-                JBS.Add(new XElement("job", new XAttribute("itemID", send.itemID),
+                XDocument newJob = new XDocument();
+                newJob.Add(new XElement("job", new XAttribute("itemID", send.itemID),
                     new XAttribute("Notify", cmd.Element("cmd").Element("notify").Value)));
 
                 string pf = Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles);
                 pf = System.IO.Path.Combine(pf, "SxCapture");
                 if (!Directory.Exists(pf))
                     Directory.CreateDirectory(pf);
-                string pf2 = System.IO.Path.Combine(pf, "UpLoads");
-                if (!Directory.Exists(pf2))
-                    Directory.CreateDirectory(pf2);
+                string uploads = System.IO.Path.Combine(pf, "UpLoads");
+                if (!Directory.Exists(uploads))
+                    Directory.CreateDirectory(uploads);
 
                 // add all files
-                int iu = 0;
-                foreach (var fu in file)
+                int index = 0;
+                foreach (var file in files)
                 {
-                    string fname = System.IO.Path.GetFileName(fu.Value);
+                    string fname = System.IO.Path.GetFileName(file.Value);
                     // each file has a folder of its own, so that equal names never meet
-                    string path2use = Path.Combine(pf2, send.itemID + "-" + iu, fname);
-                    Directory.CreateDirectory(Path.GetDirectoryName(path2use));
-                    File.Copy(fu.Value, path2use);
-                    JBS.Element("job").Add(new XElement("file", new XAttribute("url", send.uploadURL[iu++]),
-                        new XAttribute("local", path2use)));
+                    string copy = Path.Combine(uploads, send.itemID + "-" + index, fname);
+                    Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                    File.Copy(file.Value, copy);
+                    newJob.Element("job").Add(new XElement("file", new XAttribute("url", send.uploadURL[index++]),
+                        new XAttribute("local", copy)));
                 }
 
                 lock (_locker)
                 {
-                    YSIJobs.Element("YSI").Add(JBS.Element("job"));
+                    YSIJobs.Element("YSI").Add(newJob.Element("job"));
                 }
 
-                ThreadStart updload = new ThreadStart(Uploader);
-                Mainthread = new Thread(updload);
-                Mainthread.Start();
-                Mainthread.IsBackground = true;
+                UploadThread = new Thread(Uploader);
+                UploadThread.Start();
+                UploadThread.IsBackground = true;
 
                 ysiError = "OK";
             }
@@ -191,9 +190,9 @@ namespace Rensavel.Services
                             if (!Directory.Exists(pf))
                                 Directory.CreateDirectory(pf);
                             string sxNotify = System.IO.Path.Combine(pf, "SxNotify.exe");
-                            string prms = "\"" + sxNotify + "\" /f:\"yousendit\" /t:\"YouSendIt Notification\" /m:\"Upload completed.\"";
+                            string commandLine = "\"" + sxNotify + "\" /f:\"yousendit\" /t:\"YouSendIt Notification\" /m:\"Upload completed.\"";
 
-                            if (!Helpers.LaunchAppIntoDifferentSession(prms))
+                            if (!Helpers.LaunchAppIntoDifferentSession(commandLine))
                             {
                                 System.Diagnostics.EventLog.WriteEntry("RensavelLicMngr", "LaunchAppIntoDifferentSession()::Exception() = " + Helpers.LastException);
                             }
