@@ -78,16 +78,13 @@ namespace Rensavel.Services
             this.MngLicense.LoadLicense();
 
             /// Start main thread. /// 
-            ThreadStart thStart = new ThreadStart(this.ServiceMain);
-
             this.ShutdownEvent = new ManualResetEvent(false);
 
-            this.Mainthread = new Thread(thStart);
+            this.Mainthread = new Thread(this.ServiceMain);
             this.Mainthread.Start();
 
             /// Start pipe thread. /// 
-            ThreadStart PipeStart = new ThreadStart(this.PipeServerMain);
-            this.Pipethread = new Thread(PipeStart);
+            this.Pipethread = new Thread(this.PipeServerMain);
             this.Pipethread.Start();
 
             base.OnStart(args);
@@ -194,9 +191,9 @@ namespace Rensavel.Services
 
         protected void ServiceMain()
         {
-            GetUpdates gwrUpdate = new GetUpdates(this.MngLicense);
+            GetUpdates updates = new GetUpdates(this.MngLicense);
             WMIDevices wmiDevice = new WMIDevices(this.MngLicense);
-            gwrUpdate.ShutdownEvent = ShutdownEvent;
+            updates.ShutdownEvent = ShutdownEvent;
 
             this.FingerPrintHardware();
             // The licence is loaded again here after OnStart already loaded it, so it is read
@@ -217,12 +214,12 @@ namespace Rensavel.Services
                     // previous interval.
                     this.Delay = this.MngLicense.UpdateTimeSpan(this.Delay);
                 }
-                if (gwrUpdate.Check(this.MngLicense.InstalledComponenents(),
-                                    this.MngLicense.UpdatedComponenents()))
+                if (updates.Check(this.MngLicense.InstalledComponenents(),
+                                  this.MngLicense.UpdatedComponenents()))
                 {
                     this.MngLicense.SaveLicense(null);
                 }
-                if (gwrUpdate.InstallProduct())
+                if (updates.InstallProduct())
                 {
                     this.MngLicense.SaveLicense(null);
                 }
