@@ -207,7 +207,7 @@ namespace Rensavel.Services
         
         public string ProcessLicenseReq(string request)
         {
-            string RSPN = String.Empty;
+            string response = String.Empty;
 
             try
             {
@@ -219,16 +219,16 @@ namespace Rensavel.Services
                     // called from rensavel studio or untwain to verify license data
                     if (ID.Equals("IsAuthorized"))
                     {
-                        RSPN = IsAuthorized(CMD.Element("cmd").Element("app").Value, CMD.Element("cmd").Element("feature").Value);
+                        response = IsAuthorized(CMD.Element("cmd").Element("app").Value, CMD.Element("cmd").Element("feature").Value);
                     }
                     else if (ID.Equals("IncrementUsage"))
                     {
-                        RSPN = IncrementUsage(CMD.Element("cmd").Element("app").Value, CMD.Element("cmd").Element("feature").Value);
+                        response = IncrementUsage(CMD.Element("cmd").Element("app").Value, CMD.Element("cmd").Element("feature").Value);
                     }
                     else if (ID.Equals("RegisterComponent"))
                     {
                         this.AddComponent(CMD.Element("cmd").Element("app").Value, CMD.Element("cmd").Element("ver").Value, CMD.Element("cmd").Element("type").Value);
-                        RSPN = "OK";
+                        response = "OK";
 
                     }
                     else if (ID.Equals("GetUpdates"))
@@ -241,7 +241,7 @@ namespace Rensavel.Services
                             {
                                 foreach (XElement update in actions)
                                 {
-                                    RSPN += update.ToString(SaveOptions.DisableFormatting);
+                                    response += update.ToString(SaveOptions.DisableFormatting);
                                 }
                             }
                         }
@@ -264,12 +264,12 @@ namespace Rensavel.Services
                         {
                             this.YSI = new YouSendIt(true);
                         }
-                        RSPN = this.YSI.Login(CMD.Element("cmd").Element("usr").Value, CMD.Element("cmd").Element("pw").Value);
+                        response = this.YSI.Login(CMD.Element("cmd").Element("usr").Value, CMD.Element("cmd").Element("pw").Value);
                     }
                     else if (ID.Equals("YouSendItSend"))
                     {
                         if (this.YSI == null) throw new Exception("NOLOGIN");
-                        RSPN = this.YSI.Start(CMD);
+                        response = this.YSI.Start(CMD);
                     }
                     else if (ID.Equals("GetPricingInfo"))
                     {
@@ -279,7 +279,7 @@ namespace Rensavel.Services
                         XElement price = this.CurrentPricing.Descendants("PriceInfo").Elements("Pricing")
                             .FirstOrDefault(p => AttrEquals(p, "AppName", appName) && AttrEquals(p, "Feature", featureName));
                         if (price == null) throw new Exception("NOTFOUND");
-                        RSPN = price.Attribute("Price").Value;
+                        response = price.Attribute("Price").Value;
                     }
                     else if (ID.Equals("UpdateHardware")) // called from twain udsm to register scanner
                     {
@@ -292,16 +292,16 @@ namespace Rensavel.Services
 
                         }
 
-                        RSPN = "OK";
+                        response = "OK";
                     }
                 }
-                RSPN = "<Success>" + RSPN + "</Success>";
+                response = "<Success>" + response + "</Success>";
             }
             catch (Exception ex)
             {
-                RSPN = "<Failed>" + ex.Message + "</Failed>";
+                response = "<Failed>" + ex.Message + "</Failed>";
             }
-            return RSPN;
+            return response;
         }
         public bool RefreshLicense()
         {
@@ -323,22 +323,22 @@ namespace Rensavel.Services
         }
         public TimeSpan UpdateTimeSpan(TimeSpan delay)
         {
-            TimeSpan NEWDELAY = delay;
-            if (this.CurrentLicense == null) return NEWDELAY;
-            if (this.CurrentLicense.Element("SxLicense") == null)return NEWDELAY;
-            if (this.CurrentLicense.Element("SxLicense").Attribute("interval") == null) return NEWDELAY;
+            TimeSpan newDelay = delay;
+            if (this.CurrentLicense == null) return newDelay;
+            if (this.CurrentLicense.Element("SxLicense") == null)return newDelay;
+            if (this.CurrentLicense.Element("SxLicense").Attribute("interval") == null) return newDelay;
 
             try
             {
-                int x = Convert.ToInt32(this.CurrentLicense.Element("SxLicense").Attribute("interval").Value);
-                NEWDELAY = new TimeSpan(0, 0, x);
-                EventLog.WriteEntry("RensavelLicMngr", "LisenceMgr::UpdateTimeSpan() = " + NEWDELAY.ToString());
+                int seconds = Convert.ToInt32(this.CurrentLicense.Element("SxLicense").Attribute("interval").Value);
+                newDelay = new TimeSpan(0, 0, seconds);
+                EventLog.WriteEntry("RensavelLicMngr", "LisenceMgr::UpdateTimeSpan() = " + newDelay.ToString());
             }
             catch (Exception e)
             {
                 EventLog.WriteEntry("RensavelLicMngr", "LisenceMgr::UpdateTimeSpan()::Exception() = " + e.Message);
             }
-            return NEWDELAY;
+            return newDelay;
         }
 
         protected void RetrieveLicense()
@@ -462,14 +462,14 @@ namespace Rensavel.Services
                 this.CurrentInstall.Add(new XElement("Installed"));
             }
             string lcname = app.ToLower();
-            XElement hw = this.CurrentInstall.Descendants("Installed").Elements("Component")
+            XElement existing = this.CurrentInstall.Descendants("Installed").Elements("Component")
                 .FirstOrDefault(c => AttrEquals(c, "lcname", lcname) && AttrEquals(c, "version", version));
-            if (hw != null) return;
+            if (existing != null) return;
             // if version changed we need to do this 
-            hw = this.CurrentInstall.Descendants("Installed").Elements("Component")
+            existing = this.CurrentInstall.Descendants("Installed").Elements("Component")
                 .FirstOrDefault(c => AttrEquals(c, "lcname", lcname));
-            if (hw != null) 
-                hw.Remove();
+            if (existing != null) 
+                existing.Remove();
 
             XElement component = new XElement("Component");
             component.Add(new XAttribute("lcname", app.ToLower()));
